@@ -41,8 +41,8 @@ namespace SelreRen
                 throw new InvalidOperationException("Unexpected assembly.");
             }
 
-            var noun = assembly.MainModule.GetType("CompatibleNoun");
-            if (noun == null || noun.IsValueType || noun.IsAbstract)
+            var nounType = assembly.MainModule.GetType("CompatibleNoun");
+            if (nounType == null || nounType.IsValueType || nounType.IsAbstract)
             {
                 throw new InvalidOperationException(
                     "CompatibleNoun is not the expected class.");
@@ -50,7 +50,7 @@ namespace SelreRen
 
             MethodDefinition sourceConstructor = null;
 
-            foreach (var candidate in noun.Methods)
+            foreach (var candidate in nounType.Methods)
             {
                 if (!candidate.IsConstructor || candidate.IsStatic)
                 {
@@ -126,7 +126,7 @@ namespace SelreRen
                     case Code.Stfld:
                         var field = instruction.Operand as FieldReference;
                         if (field == null ||
-                            field.DeclaringType.FullName != noun.FullName)
+                            field.DeclaringType.FullName != nounType.FullName)
                         {
                             throw new InvalidOperationException(
                                 "Unexpected constructor field: " + instruction);
@@ -152,7 +152,7 @@ namespace SelreRen
             foreach (var fieldName in new[] { "noun", "result" })
             {
                 var found = false;
-                foreach (var field in noun.Fields)
+                foreach (var field in nounType.Fields)
                 {
                     if (field.Name == fieldName && field.IsPublic &&
                         !field.IsStatic && !field.IsInitOnly &&
@@ -189,7 +189,7 @@ namespace SelreRen
             il.Emit(OpCodes.Ret);
             // The largest stack is three: this plus the two null arguments.
             constructor.Body.MaxStackSize = 3;
-            noun.Methods.Add(constructor);
+            nounType.Methods.Add(constructor);
 
             return "PATCHED: restored CompatibleNoun() in memory. " +
                    "Original game and mod files unchanged.";
