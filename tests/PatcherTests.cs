@@ -80,8 +80,8 @@ namespace SelreRen.Tests
         {
             using (var game = ReadGame())
             {
-                var noun = game.MainModule.GetType("CompatibleNoun");
-                var source = noun.Methods.Single(m => m.IsConstructor);
+                var nounType = game.MainModule.GetType("CompatibleNoun");
+                var source = nounType.Methods.Single(m => m.IsConstructor);
                 var voidType = game.MainModule.TypeSystem.Void;
                 switch (fault)
                 {
@@ -89,10 +89,10 @@ namespace SelreRen.Tests
                         game.Name.Name = "Other";
                         break;
                     case "abstract":
-                        noun.IsAbstract = true;
+                        nounType.IsAbstract = true;
                         break;
                     case "private":
-                        noun.Methods.Add(new MethodDefinition(
+                        nounType.Methods.Add(new MethodDefinition(
                             ".ctor",
                             MethodAttributes.Private | MethodAttributes.SpecialName |
                                 MethodAttributes.RTSpecialName,
@@ -105,7 +105,7 @@ namespace SelreRen.Tests
                         {
                             twin.Parameters.Add(new ParameterDefinition(parameter.ParameterType));
                         }
-                        noun.Methods.Add(twin);
+                        nounType.Methods.Add(twin);
                         break;
                     case "missing":
                         source.IsPrivate = true;
@@ -126,7 +126,7 @@ namespace SelreRen.Tests
                             new ExceptionHandler(ExceptionHandlerType.Finally));
                         break;
                     case "readonly":
-                        noun.Fields.Single(f => f.Name == "result").IsInitOnly = true;
+                        nounType.Fields.Single(f => f.Name == "result").IsInitOnly = true;
                         break;
                 }
 
